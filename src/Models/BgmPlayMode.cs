@@ -1,0 +1,13 @@
+namespace Evnoro.Models;
+
+public enum BgmPlayMode
+{
+    Sequential,
+    Random
+}
+
+public enum BgmSourceMode
+{
+    Folder,
+    Radio
+}

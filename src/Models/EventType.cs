@@ -1,0 +1,11 @@
+namespace Evnoro.Models;
+
+public enum EventType
+{
+    ChimeOnly,
+    TtsOnly,
+    ChimeThenTts,
+    AudioOnly,
+    AudioThenTts,
+    ChimeThenAudioThenTts
+}

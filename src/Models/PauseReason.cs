@@ -1,0 +1,9 @@
+namespace Evnoro.Models;
+
+public enum PauseReason
+{
+    None,
+    UserPaused,
+    SystemPausedForEvent,
+    ErrorStopped
+}

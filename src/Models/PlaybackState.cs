@@ -1,0 +1,11 @@
+namespace Evnoro.Models;
+
+public enum PlaybackState
+{
+    Idle,
+    PlayingBgm,
+    PausedForScheduledEvent,
+    PlayingScheduledEvent,
+    Stopped,
+    Error
+}

@@ -1,0 +1,8 @@
+namespace Evnoro.Models;
+
+public enum RepeatMode
+{
+    Daily,
+    Weekdays,
+    CustomDays
+}
