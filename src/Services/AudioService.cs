@@ -5,6 +5,7 @@ using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using Evnoro.Models;
 using TtsSettings = Evnoro.Models.TtsSettings;
+using PlaybackState = NAudio.Wave.PlaybackState;
 
 namespace Evnoro.Services;
 

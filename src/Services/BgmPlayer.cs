@@ -1,5 +1,6 @@
 using NAudio.Wave;
 using Evnoro.Models;
+using PlaybackState = NAudio.Wave.PlaybackState;
 
 namespace Evnoro.Services;
 
@@ -313,7 +314,7 @@ public class BgmScheduler
         _player.Volume = settings.Volume / 100f;
         _radio.Volume = settings.Volume / 100f;
 
-        if (settings.SourceMode == BgmSourceMode.BuiltinMusic)
+        if (settings.SourceMode == BgmSourceMode.Folder)
         {
             _radio.Stop();
             var changedFolder = !string.Equals(oldSettings.FolderPath, settings.FolderPath, StringComparison.OrdinalIgnoreCase)
@@ -414,7 +415,7 @@ public class BgmScheduler
         if (!settings.Enabled || settings.TimeRanges.Count == 0)
             return false;
 
-        if (settings.SourceMode == BgmSourceMode.BuiltinMusic)
+        if (settings.SourceMode == BgmSourceMode.Folder)
             return !string.IsNullOrWhiteSpace(settings.FolderPath);
 
         // Radio needs a non-negative selection and at least one station; StartBgm also checks that

@@ -260,7 +260,7 @@ public partial class SettingsWindow : Window
     /// Writes or removes the "Evnoro" value under HKCU Run; it returns quietly if the key can't be
     /// opened.
     /// </summary>
-    private static void SetAutoStart(bool enable)
+    internal static void SetAutoStart(bool enable)
     {
         var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
             @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
