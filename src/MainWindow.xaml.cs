@@ -22,6 +22,8 @@ public partial class MainWindow : Window
     private AppSettings _settings;
     private List<SchedulePreset> _presets;
     private bool _reallyClosing;
+    private bool _loadingPresets;
+    private DateTime _scheduleDate;
 
     public MainWindow()
     {
@@ -43,11 +45,13 @@ public partial class MainWindow : Window
 
         _tray = CreateTrayIcon();
 
+        LoadPresetList();
         ApplyTodaySchedule();
         _scheduler.Start();
         _timer.Tick += (_, _) =>
         {
             _bgmScheduler.Tick();
+            if (DateTime.Today != _scheduleDate) ApplyTodaySchedule();
             UpdateStatus();
         };
         _timer.Start();
@@ -80,10 +84,166 @@ public partial class MainWindow : Window
         _radio.SetOutputDevice(device);
     }
 
+    /// <summary>
+    /// Holidays first (their own preset, or none to skip the day), then the week day's preset, then the active
+    /// preset; a mapped id that names no preset falls back to the active one.
+    /// </summary>
     private void ApplyTodaySchedule()
     {
-        _scheduler.UpdateSchedule(ActivePreset.Items);
+        var today = DateTime.Today;
+        _scheduleDate = today;
+        string? mappedId = null;
+
+        if (_settings.HolidaySkipEnabled && HolidayService.IsHoliday(today))
+        {
+            if (!_settings.WeeklyPresetMap.TryGetValue("Holiday", out mappedId))
+            {
+                _scheduler.UpdateSchedule(new List<ScheduleItem>());
+                TxtTodayPreset.Text = "공휴일 (방송 없음)";
+                _log.Info($"오늘은 공휴일({HolidayService.GetHolidayName(today)})이라 방송을 쉽니다");
+                return;
+            }
+        }
+        else if (_settings.WeeklyScheduleEnabled)
+        {
+            _settings.WeeklyPresetMap.TryGetValue(today.DayOfWeek.ToString(), out mappedId);
+        }
+
+        var preset = _presets.FirstOrDefault(p => p.Id == mappedId) ?? ActivePreset;
+        _scheduler.UpdateSchedule(preset.Items);
+        TxtTodayPreset.Text = preset.Name;
     }
+
+    private void SavePresetsAndApply()
+    {
+        _data.SavePresets(_presets);
+        RefreshItems();
+        ApplyTodaySchedule();
+        UpdateStatus();
+    }
+
+    // ===== 프리셋 =====
+
+    private void LoadPresetList()
+    {
+        _loadingPresets = true;
+        CmbPreset.ItemsSource = null;
+        CmbPreset.ItemsSource = _presets;
+        CmbPreset.SelectedItem = ActivePreset;
+        _loadingPresets = false;
+        RefreshItems();
+    }
+
+    private void CmbPreset_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (_loadingPresets || CmbPreset.SelectedItem is not SchedulePreset preset) return;
+        _settings.ActivePresetId = preset.Id;
+        _data.SaveSettings(_settings);
+        SavePresetsAndApply();
+    }
+
+    private string? AskPresetName(string title, string defaultName)
+    {
+        var dialog = new InputDialog(title, "프리셋 이름을 입력하세요.", defaultName) { Owner = this };
+        if (dialog.ShowDialog() != true) return null;
+        var name = dialog.InputText.Trim();
+        return name.Length == 0 ? null : name;
+    }
+
+    private void BtnNewPreset_Click(object sender, RoutedEventArgs e)
+    {
+        var name = AskPresetName("새 프리셋", "");
+        if (name == null) return;
+        var preset = new SchedulePreset { Name = name };
+        _presets.Add(preset);
+        _settings.ActivePresetId = preset.Id;
+        _data.SaveSettings(_settings);
+        LoadPresetList();
+        SavePresetsAndApply();
+    }
+
+    private void BtnRenamePreset_Click(object sender, RoutedEventArgs e)
+    {
+        var name = AskPresetName("프리셋 이름 변경", ActivePreset.Name);
+        if (name == null) return;
+        ActivePreset.Name = name;
+        LoadPresetList();
+        SavePresetsAndApply();
+    }
+
+    private void BtnDeletePreset_Click(object sender, RoutedEventArgs e)
+    {
+        if (_presets.Count <= 1)
+        {
+            MessageBox.Show("프리셋은 하나 이상 있어야 합니다.", "프리셋 삭제");
+            return;
+        }
+        if (MessageBox.Show($"'{ActivePreset.Name}' 프리셋을 삭제할까요?", "프리셋 삭제",
+                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+
+        _presets.Remove(ActivePreset);
+        _settings.ActivePresetId = _presets[0].Id;
+        _data.SaveSettings(_settings);
+        LoadPresetList();
+        SavePresetsAndApply();
+    }
+
+    private void BtnWeekly_Click(object sender, RoutedEventArgs e)
+    {
+        var window = new WeeklyScheduleWindow(_settings, _presets) { Owner = this };
+        if (window.ShowDialog() != true) return;
+        _data.SaveSettings(_settings);
+        ApplyTodaySchedule();
+        UpdateStatus();
+    }
+
+    // ===== 방송 항목 =====
+
+    private void RefreshItems()
+    {
+        var sorted = ActivePreset.Items.OrderBy(i => i.Time).ToList();
+        for (int i = 0; i < sorted.Count; i++)
+            sorted[i].Order = i + 1;
+        LstItems.ItemsSource = sorted;
+    }
+
+    private ScheduleItem? SelectedItem => LstItems.SelectedItem as ScheduleItem;
+
+    private void BtnAddItem_Click(object sender, RoutedEventArgs e)
+    {
+        var window = new ScheduleEditWindow { Owner = this };
+        if (window.ShowDialog() != true) return;
+        ActivePreset.Items.Add(window.Result);
+        SavePresetsAndApply();
+    }
+
+    private void BtnEditItem_Click(object sender, RoutedEventArgs e)
+    {
+        if (SelectedItem is not { } item) return;
+        // The window changes the item in place.
+        if (new ScheduleEditWindow(item) { Owner = this }.ShowDialog() == true)
+            SavePresetsAndApply();
+    }
+
+    private void LstItems_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        => BtnEditItem_Click(sender, e);
+
+    private void BtnDeleteItem_Click(object sender, RoutedEventArgs e)
+    {
+        if (SelectedItem is not { } item) return;
+        if (MessageBox.Show($"'{item.Name}' 방송을 삭제할까요?", "방송 삭제",
+                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+        ActivePreset.Items.Remove(item);
+        SavePresetsAndApply();
+    }
+
+    private void BtnTestItem_Click(object sender, RoutedEventArgs e)
+    {
+        if (SelectedItem is { } item)
+            _playback.TestPlay(item);
+    }
+
+    private void ChkItemEnabled_Click(object sender, RoutedEventArgs e) => SavePresetsAndApply();
 
     internal void RunSetupWizardIfNeeded()
     {
@@ -95,7 +255,10 @@ public partial class MainWindow : Window
             _settings.OutputDeviceId = wizard.SelectedDeviceNumber.ToString();
             ApplyOutputDevice();
             if (wizard.SampleItem != null)
+            {
                 ActivePreset.Items.Add(wizard.SampleItem);
+                RefreshItems();
+            }
             _settings.AutoStart = wizard.AutoStart;
             _settings.MinimizeToTray = wizard.MinimizeToTray;
             SettingsWindow.SetAutoStart(wizard.AutoStart);
