@@ -40,6 +40,7 @@ public partial class MainWindow : Window
 
         LstLog.ItemsSource = _log.Entries;
         _playback.StateChanged += _ => UpdateStatus();
+        _bgm.TrackChanged += UpdateNowPlaying;
         _scheduler.AlertTriggered += item => TxtLastAlert.Text = $"{item.TimeDisplay} {item.Name}";
         _audio.TtsStatusChanged += result => Dispatcher.BeginInvoke(() => TxtTtsStatus.Text = result.UiMessage);
 
@@ -74,6 +75,8 @@ public partial class MainWindow : Window
         ApplyOutputDevice();
         _audio.Volume = _settings.Volume / 100f;
         _bgmScheduler.UpdateSettings(_settings.Bgm);
+        SldVolume.Value = _settings.Volume;
+        SldBgmVolume.Value = _settings.Bgm.Volume;
     }
 
     private void ApplyOutputDevice()
@@ -283,7 +286,71 @@ public partial class MainWindow : Window
             _ => ""
         };
         TxtRemaining.Text = $"{_scheduler.GetRemainingCount()}건";
+        UpdateNowPlaying();
     }
+
+    // ===== 배경음악 · 음량 =====
+
+    private void UpdateNowPlaying()
+    {
+        if (_bgm.IsPlaying || _bgm.IsPaused)
+            TxtNowPlaying.Text = $"♪ {_bgm.CurrentTrackName} ({_bgm.CurrentTrackIndex + 1}/{_bgm.TrackCount})";
+        else if (_radio.IsPlaying || _radio.IsConnecting)
+            TxtNowPlaying.Text = $"📻 {_radio.CurrentStationName}";
+        else
+            TxtNowPlaying.Text = "";
+    }
+
+    private void BtnBgmSettings_Click(object sender, RoutedEventArgs e)
+    {
+        var window = new BgmSettingsWindow(_settings.Bgm) { Owner = this };
+        if (window.ShowDialog() != true) return;
+        _settings.Bgm = window.Result;
+        _data.SaveSettings(_settings);
+        _bgmScheduler.UpdateSettings(window.Result);
+    }
+
+    private void BtnBgmPlay_Click(object sender, RoutedEventArgs e)
+    {
+        if (_playback.PauseReason == PauseReason.UserPaused)
+            _playback.ResumeBgmByUser();
+        else
+            _bgmScheduler.StartBgm();
+        UpdateNowPlaying();
+    }
+
+    private void BtnBgmPause_Click(object sender, RoutedEventArgs e) => _playback.PauseBgmByUser();
+
+    private void BtnBgmPrevious_Click(object sender, RoutedEventArgs e) => _bgm.Previous();
+
+    private void BtnBgmNext_Click(object sender, RoutedEventArgs e) => _bgm.Next();
+
+    private void BtnBgmStop_Click(object sender, RoutedEventArgs e)
+    {
+        _playback.StopBgm();
+        _radio.Stop();
+        UpdateNowPlaying();
+    }
+
+    private void SldVolume_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        var volume = (int)e.NewValue;
+        if (volume == _settings.Volume) return;
+        _settings.Volume = volume;
+        _audio.Volume = volume / 100f;
+        _data.SaveSettings(_settings);
+    }
+
+    private void SldBgmVolume_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        var volume = (int)e.NewValue;
+        if (volume == _settings.Bgm.Volume) return;
+        _settings.Bgm.Volume = volume;
+        _bgm.Volume = _radio.Volume = volume / 100f;
+        _data.SaveSettings(_settings);
+    }
+
+    private void BtnEmergencyStop_Click(object sender, RoutedEventArgs e) => _playback.EmergencyStop();
 
     // ===== 트레이 =====
 
