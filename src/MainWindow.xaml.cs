@@ -1,4 +1,6 @@
 using System.ComponentModel;
+using System.Diagnostics;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Threading;
 using Evnoro.Models;
@@ -58,6 +60,13 @@ public partial class MainWindow : Window
         _timer.Start();
         UpdateStatus();
         _log.Info("프로그램 시작");
+
+        Loaded += (_, _) =>
+        {
+            _ = CheckLicenseAsync();
+            _ = CheckForUpdateAsync();
+            WarmupVoiceCache();
+        };
     }
 
     private SchedulePreset ActivePreset => _presets.First(p => p.Id == _settings.ActivePresetId);
@@ -351,6 +360,126 @@ public partial class MainWindow : Window
     }
 
     private void BtnEmergencyStop_Click(object sender, RoutedEventArgs e) => _playback.EmergencyStop();
+
+    // ===== 설정 · 도움말 · 백업 =====
+
+    private void BtnSettings_Click(object sender, RoutedEventArgs e)
+    {
+        var window = new SettingsWindow(_settings, _audio) { Owner = this };
+        if (window.ShowDialog() != true) return;
+
+        if (window.ResetRequested)
+        {
+            // The data files are gone already; the new process starts from the defaults.
+            Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true });
+            RealClose();
+            return;
+        }
+
+        ApplyOutputDevice();
+        _data.SaveSettings(_settings);
+        WarmupVoiceCache();
+    }
+
+    private void BtnHelp_Click(object sender, RoutedEventArgs e)
+        => new HelpWindow { Owner = this }.Show();
+
+    private static string? AskFolder(string description)
+    {
+        using var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = description };
+        return dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK ? dialog.SelectedPath : null;
+    }
+
+    private void BtnExportBackup_Click(object sender, RoutedEventArgs e)
+    {
+        var folder = AskFolder("백업을 저장할 폴더를 선택하세요.");
+        if (folder == null) return;
+        try
+        {
+            var backupDir = _data.ExportBackup(folder);
+            _log.Info($"백업 완료: {backupDir}");
+            MessageBox.Show($"백업을 만들었습니다.\n{backupDir}", "백업", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"백업하지 못했습니다.\n{ex.Message}", "백업", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    private void BtnImportBackup_Click(object sender, RoutedEventArgs e)
+    {
+        var folder = AskFolder("복원할 백업 폴더(evnoro_backup_...)를 선택하세요.");
+        if (folder == null) return;
+        if (MessageBox.Show("지금의 설정과 시간표가 백업 내용으로 바뀝니다.\n계속할까요?", "복원",
+                MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        try
+        {
+            _data.ImportBackup(folder);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"복원하지 못했습니다.\n{ex.Message}", "복원", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
+        _settings = _data.LoadSettings();
+        _presets = _data.LoadPresets();
+        ApplySettings();
+        LoadPresetList();
+        ApplyTodaySchedule();
+        UpdateStatus();
+        _log.Info($"백업 복원 완료: {folder}");
+    }
+
+    // ===== 시작할 때 =====
+
+    private async Task CheckLicenseAsync()
+    {
+        var result = await LicenseService.CheckLicenseAsync(_settings.LicenseKey ?? "");
+        _log.Info($"라이선스: {result.Message ?? result.Status}");
+    }
+
+    private async Task CheckForUpdateAsync()
+    {
+        var version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0";
+        var updater = new UpdateService(version);
+        var update = await updater.CheckForUpdateAsync();
+        if (update == null) return;
+
+        if (MessageBox.Show($"새 버전 {update.Version}이(가) 있습니다.\n\n{update.ReleaseNotes}\n\n지금 업데이트할까요?", "업데이트",
+                MessageBoxButton.YesNo, MessageBoxImage.Information) != MessageBoxResult.Yes) return;
+
+        var path = await updater.DownloadUpdateAsync(update.DownloadUrl,
+            percent => Dispatcher.BeginInvoke(() => TxtUpdateStatus.Text = $"업데이트 받는 중 {percent}%"));
+        if (path == null)
+        {
+            TxtUpdateStatus.Text = "";
+            _log.Error($"업데이트 {update.Version}을(를) 받지 못했습니다");
+            return;
+        }
+        UpdateService.LaunchInstallerAndExit(path);
+    }
+
+    /// <summary>
+    /// Makes the online voice of every item's text ahead of time; voice and speed are part of the cache key,
+    /// so it runs again after the settings change.
+    /// </summary>
+    private void WarmupVoiceCache()
+    {
+        var texts = _presets.SelectMany(p => p.Items).Select(i => i.TtsText).OfType<string>().ToList();
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await _audio.PrimeTtsEngineAsync();
+                await _audio.WarmupTtsCacheAsync(texts);
+            }
+            catch
+            {
+                // A text that is not cached is made when it plays.
+            }
+        });
+    }
 
     // ===== 트레이 =====
 
