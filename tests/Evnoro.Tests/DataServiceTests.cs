@@ -40,4 +40,36 @@ public class DataServiceTests
         Assert.Equal(BgmSourceMode.Radio, settings.Bgm.SourceMode);
         Assert.Equal(preset.Id, settings.WeeklyPresetMap["Monday"]);
     }
+
+    private static string PresetsFile => Path.Combine(TestData.AppDataPath, "presets.json");
+
+    [Fact]
+    public void MissingOrBrokenPresetsGiveOneDefaultPresetAndKeepTheBrokenFile()
+    {
+        var data = new DataService();
+        File.Delete(PresetsFile);
+        Assert.Equal("기본 시간표", Assert.Single(data.LoadPresets()).Name);
+
+        File.WriteAllText(PresetsFile, "[{ not json");
+        Assert.Single(data.LoadPresets());
+        var broken = Assert.Single(Directory.GetFiles(TestData.AppDataPath, "presets.json.broken.*"));
+        Assert.Equal("[{ not json", File.ReadAllText(broken));
+        File.Delete(broken);
+    }
+
+    [Fact]
+    public void ImportBackupBringsBackWhatWasExported()
+    {
+        var data = new DataService();
+        data.SavePresets(new List<SchedulePreset> { new() { Name = "백업한 시간표" } });
+        data.SaveSettings(new AppSettings { Volume = 20 });
+        var backupDir = data.ExportBackup(TestData.TempFolder());
+
+        data.SavePresets(new List<SchedulePreset> { new() { Name = "나중 시간표" } });
+        data.SaveSettings(new AppSettings { Volume = 90 });
+        data.ImportBackup(backupDir);
+
+        Assert.Equal("백업한 시간표", Assert.Single(data.LoadPresets()).Name);
+        Assert.Equal(20, data.LoadSettings().Volume);
+    }
 }
