@@ -79,6 +79,8 @@ public class PlaybackManager
             PauseReason = PauseReason.SystemPausedForEvent;
             _log.Info($"BGM 중지 (방송: {item.Name})");
         }
+        var radioName = _radio?.CurrentStationName;
+        var radioUrl = _radio?.CurrentUrl;
         if (_radioWasPlaying)
         {
             _radio?.Stop();
@@ -140,6 +142,13 @@ public class PlaybackManager
             PauseReason = PauseReason.None;
             SetState(PlaybackState.PlayingBgm);
             _log.Info("BGM 자동 재개");
+        }
+        else if (_radioWasPlaying && PauseReason == PauseReason.SystemPausedForEvent)
+        {
+            _ = _radio?.PlayAsync(radioName!, radioUrl!);
+            PauseReason = PauseReason.None;
+            SetState(PlaybackState.PlayingBgm);
+            _log.Info("라디오 자동 재개");
         }
         else if (State == PlaybackState.PlayingScheduledEvent)
             SetState(_bgm.IsPlaying ? PlaybackState.PlayingBgm : PlaybackState.Idle);

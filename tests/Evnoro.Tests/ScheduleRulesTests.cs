@@ -49,5 +49,8 @@ public class ScheduleRulesTests
         Assert.False(HolidayService.IsHoliday(Monday));
         Assert.Equal("추석", HolidayService.GetHolidayName(new DateTime(2026, 9, 25)));
         Assert.Equal("개천절", HolidayService.GetHolidayName(new DateTime(2028, 10, 3)));
+        Assert.Equal("설날 다음날", HolidayService.GetHolidayName(new DateTime(2027, 2, 8)));
+        Assert.Equal("추석", HolidayService.GetHolidayName(new DateTime(2027, 9, 15)));
+        Assert.False(HolidayService.IsHoliday(new DateTime(2027, 10, 15)));
     }
 }
