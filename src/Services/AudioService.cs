@@ -23,12 +23,14 @@ public class AudioService : IDisposable
             return _audioReader;
         } catch {
             _audioReader = null;
-            return new VolumeSampleProvider(new MediaFoundationReader(filePath).ToSampleProvider()) { Volume = _volume }.ToWaveProvider();
+            _fallbackReader = new MediaFoundationReader(filePath);
+            return new VolumeSampleProvider(_fallbackReader.ToSampleProvider()) { Volume = _volume }.ToWaveProvider();
         }
     }
 
     private WaveOutEvent? _waveOut;
     private AudioFileReader? _audioReader;
+    private MediaFoundationReader? _fallbackReader;
     private SpeechSynthesizer? _synthesizer;
     private TaskCompletionSource<bool>? _playbackTcs;
     private float _volume = 0.8f;
@@ -101,14 +103,13 @@ public class AudioService : IDisposable
         StopCurrent();
         if (!File.Exists(filePath)) return Task.CompletedTask;
 
-        _playbackTcs = new TaskCompletionSource<bool>();
+        var tcs = _playbackTcs = new TaskCompletionSource<bool>();
 
         var reader = CreateReader(filePath);
 
         _waveOut = new WaveOutEvent { DeviceNumber = _deviceNumber };
-        // Reads the field rather than a captured local, so a later call that replaces _playbackTcs
-        // is what this handler completes.
-        _waveOut.PlaybackStopped += (_, _) => _playbackTcs?.TrySetResult(true);
+        // Completes only this call's source; a stopped device's late event must not end a later playback.
+        _waveOut.PlaybackStopped += (_, _) => tcs.TrySetResult(true);
         _waveOut.Init(reader);
         _waveOut.Play();
 
@@ -149,13 +150,13 @@ public class AudioService : IDisposable
         PublishTtsStatus(fallbackPlayback);
         try
         {
-            _playbackTcs = new TaskCompletionSource<bool>();
+            var tcs = _playbackTcs = new TaskCompletionSource<bool>();
             _synthesizer = new SpeechSynthesizer();
             // The synthesizer takes an integer volume from 0 to 100, e.g. 0.8 becomes 80.
             _synthesizer.Volume = (int)(_volume * 100);
             _synthesizer.Rate = MapFallbackRate(_ttsSettings.Speed);
             _synthesizer.SelectVoiceByHints(VoiceGender.Female);
-            _synthesizer.SpeakCompleted += (_, _) => _playbackTcs?.TrySetResult(true);
+            _synthesizer.SpeakCompleted += (_, _) => tcs.TrySetResult(true);
 
             // 자연스러운 음성을 위해 SSML 대신 PromptBuilder 사용
             var promptBuilder = BuildNaturalPrompt(_synthesizer, text);
@@ -309,6 +310,8 @@ public class AudioService : IDisposable
         _waveOut = null;
         _audioReader?.Dispose();
         _audioReader = null;
+        _fallbackReader?.Dispose();
+        _fallbackReader = null;
         _synthesizer?.SpeakAsyncCancelAll();
         _synthesizer?.Dispose();
         _synthesizer = null;

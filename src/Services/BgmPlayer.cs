@@ -223,7 +223,8 @@ public class BgmPlayer : IDisposable
 
         // Stop() 에서 발생하는 PlaybackStopped 는 사용자가 아닌 내부 교체 신호입니다.
         // 곡 변경마다 호출자를 호출하지 않도록 내부 이벤트만 한 번 무시합니다.
-        if (suppressPlaybackStopped && oldWaveOut != null)
+        // 이미 끝까지 재생되어 멈춘 장치는 Stop() 해도 이벤트가 다시 오지 않으므로 세지 않습니다.
+        if (suppressPlaybackStopped && oldWaveOut != null && oldWaveOut.PlaybackState != PlaybackState.Stopped)
         {
             Interlocked.Increment(ref _suppressedStopEvents);
         }
@@ -313,13 +314,16 @@ public class BgmScheduler
         _isUpdatingSettings = true;
         _player.Volume = settings.Volume / 100f;
         _radio.Volume = settings.Volume / 100f;
+        var stoppedForNewFolder = false;
 
         if (settings.SourceMode == BgmSourceMode.Folder)
         {
             _radio.Stop();
             var changedFolder = !string.Equals(oldSettings.FolderPath, settings.FolderPath, StringComparison.OrdinalIgnoreCase)
                 || oldSettings.PlayMode != settings.PlayMode;
-            _player.LoadFolder(settings.FolderPath ?? "", settings.PlayMode);
+            // A playing or paused playlist is reloaded only for a new folder or mode, so it keeps its track.
+            if (changedFolder || !(_player.IsPlaying || _player.IsPaused))
+                _player.LoadFolder(settings.FolderPath ?? "", settings.PlayMode);
 
             // Resume 같은 설정 변경이 들어와도 이미 켜져 있는 노래/라디오 인스턴스는 유지합니다.
             // 폴더 자체가 바뀐 경우에만 즉시 세션을 정리하고 다음 스케줄 tick에서 다시 시작합니다.
@@ -327,6 +331,7 @@ public class BgmScheduler
             {
                 _player.Stop();
                 _wasInRange = false;
+                stoppedForNewFolder = true;
             }
         }
         else
@@ -344,8 +349,8 @@ public class BgmScheduler
         {
             var now = DateTime.Now.TimeOfDay;
             // Marks the current window as already entered, so a settings change inside a window
-            // does not start playback on the next Tick.
-            _wasInRange = settings.TimeRanges.Any(r => r.IsActiveAt(now));
+            // does not start playback on the next Tick, unless music was just stopped for a new folder.
+            _wasInRange = !stoppedForNewFolder && settings.TimeRanges.Any(r => r.IsActiveAt(now));
         }
 
         _isUpdatingSettings = false;

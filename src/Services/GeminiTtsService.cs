@@ -186,7 +186,9 @@ public sealed class GeminiTtsService : IDisposable
         }
         finally
         {
-            _synthesisLock.Release();
+            // Dispose may have run while this request was in flight; the result still goes back.
+            try { _synthesisLock.Release(); }
+            catch (ObjectDisposedException) { }
         }
     }
 

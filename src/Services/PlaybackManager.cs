@@ -71,7 +71,8 @@ public class PlaybackManager
         _eventCts = new CancellationTokenSource();
         var token = _eventCts.Token;
 
-        _bgmWasPlaying = _bgm.IsPlaying || _bgm.IsPaused;
+        // A user's pause is not one to resume after the event; a pause for an earlier, cut-off event is.
+        _bgmWasPlaying = _bgm.IsPlaying || (_bgm.IsPaused && PauseReason == PauseReason.SystemPausedForEvent);
         _radioWasPlaying = _radio?.IsPlaying ?? false;
         if (_bgm.IsPlaying)
         {

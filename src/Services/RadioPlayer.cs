@@ -14,6 +14,10 @@ public class RadioPlayer : IDisposable
     private string? _currentUrl;
     private string? _currentName;
     private float _volume = 0.5f;
+    /// <summary>
+    /// Raised by every Stop, so a PlayAsync whose playlist lookup outlasts a later Stop or PlayAsync starts nothing.
+    /// </summary>
+    private int _playGeneration;
 
     public bool IsPlaying => _waveOut?.PlaybackState == PlaybackState.Playing;
     public bool IsConnecting => _isConnecting;
@@ -36,12 +40,14 @@ public class RadioPlayer : IDisposable
     public async Task PlayAsync(string name, string url)
     {
         Stop();
+        var generation = _playGeneration;
         _isConnecting = true;
         _currentName = name;
 
         try
         {
             var streamUrl = await ResolveStreamUrl(url);
+            if (generation != _playGeneration) return;
             if (string.IsNullOrEmpty(streamUrl)) { _isConnecting = false; return; }
 
             _currentUrl = streamUrl;
@@ -56,12 +62,13 @@ public class RadioPlayer : IDisposable
             _waveOut.Play();
         }
         catch { }
-        finally { _isConnecting = false; }
+        finally { if (generation == _playGeneration) _isConnecting = false; }
     }
 
     public void Stop()
     {
         _isConnecting = false;
+        _playGeneration++;
 
         var w = _waveOut;
         var r = _reader;
@@ -89,7 +96,7 @@ public class RadioPlayer : IDisposable
                 {
                     var t = line.Trim();
                     if (t.StartsWith("File1=", StringComparison.OrdinalIgnoreCase))
-                        return t[6..].Trim();
+                        return new Uri(new Uri(url), t[6..].Trim()).AbsoluteUri;
                 }
             }
             if (lower.EndsWith(".m3u") || lower.EndsWith(".m3u8"))
@@ -98,7 +105,7 @@ public class RadioPlayer : IDisposable
                 {
                     var t = line.Trim();
                     if (!string.IsNullOrEmpty(t) && !t.StartsWith("#"))
-                        return t;
+                        return new Uri(new Uri(url), t).AbsoluteUri;
                 }
                 return url;
             }

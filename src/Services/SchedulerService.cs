@@ -59,7 +59,7 @@ public class SchedulerService
             var itemTime = new TimeSpan(item.Time.Hours, item.Time.Minutes, 0);
             var nowTime = new TimeSpan(now.Hour, now.Minute, 0);
 
-            if (itemTime == nowTime && now.Second < 2)
+            if (itemTime == nowTime)
             {
                 _playedToday.Add(key);
                 _ = _playback.PlayScheduledEventAsync(item);

@@ -34,7 +34,9 @@ public class UpdateInfo
                 if (info == null)
                     return null;
 
-                if (IsNewerVersion(info.Version, _currentVersion))
+                // The installer is run once downloaded, so it is taken only over HTTPS.
+                if (IsNewerVersion(info.Version, _currentVersion)
+                    && Uri.TryCreate(info.DownloadUrl, UriKind.Absolute, out var download) && download.Scheme == Uri.UriSchemeHttps)
                     return info;
             }
             catch

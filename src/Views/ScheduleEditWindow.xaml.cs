@@ -433,7 +433,8 @@ namespace Evnoro.Views
                 BtnSave.IsEnabled = false;
                 BtnSave.Opacity = 0.6;
                 // Setting the flag makes repeated Save clicks, such as the Enter key through
-                // IsDefault, return early while the warmup runs.
+                // IsDefault, return early while the warmup runs, and keeps Cancel and the title-bar
+                // button from closing the window under it.
                 _isTtsGenerating = true;
 
                 // Any warmup exception is swallowed, so the schedule is saved even when voice
@@ -459,8 +460,15 @@ namespace Evnoro.Views
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
         {
+            if (_isTtsGenerating) return;
             _previewAudio.StopCurrent();
             DialogResult = false;
+        }
+
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            if (_isTtsGenerating) e.Cancel = true;
+            base.OnClosing(e);
         }
 
         protected override void OnClosed(EventArgs e)

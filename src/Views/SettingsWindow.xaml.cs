@@ -256,6 +256,12 @@ public partial class SettingsWindow : Window
         DialogResult = false;
     }
 
+    protected override void OnClosed(EventArgs e)
+    {
+        _previewAudio?.Dispose();
+        base.OnClosed(e);
+    }
+
     /// <summary>
     /// Writes or removes the "Evnoro" value under HKCU Run; it returns quietly if the key can't be
     /// opened.

@@ -20,6 +20,15 @@ public class MusicTests
 
         await radio.PlayAsync("Plain", "http://127.0.0.1:1/live");
         Assert.Equal("http://127.0.0.1:1/live", radio.CurrentUrl);
+
+        // A station chosen while the one before is still resolving its playlist wins.
+        var answer = new TaskCompletionSource();
+        using var slow = new FakeServer("[playlist]\nFile1=http://127.0.0.1:1/slow-stream\n") { Hold = answer.Task };
+        var first = radio.PlayAsync("Slow", slow.Url + "slow.pls");
+        await radio.PlayAsync("Plain", "http://127.0.0.1:1/live");
+        answer.SetResult();
+        await first;
+        Assert.Equal("http://127.0.0.1:1/live", radio.CurrentUrl);
     }
 
     /// <summary>

@@ -69,6 +69,10 @@ internal sealed class FakeServer : IDisposable
     private readonly HttpListener _listener = new();
     public List<string> Requests { get; } = new();
     public string Url { get; }
+    /// <summary>
+    /// Answers wait until this task ends.
+    /// </summary>
+    public Task Hold { get; init; } = Task.CompletedTask;
 
     public FakeServer(int status, byte[] body)
     {
@@ -92,6 +96,7 @@ internal sealed class FakeServer : IDisposable
                 var request = await reader.ReadToEndAsync();
                 lock (Requests) Requests.Add(request);
             }
+            await Hold;
             context.Response.StatusCode = status;
             context.Response.ContentLength64 = body.Length;
             await context.Response.OutputStream.WriteAsync(body);
