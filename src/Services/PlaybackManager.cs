@@ -190,10 +190,6 @@ public class PlaybackManager
             {
                 await Task.Delay(durationSeconds * 1000, token);
             }
-            catch (OperationCanceledException)
-            {
-                throw;
-            }
             finally
             {
                 _audio.StopCurrent();
